@@ -13,12 +13,12 @@ using System.Threading.Tasks;
 /// The watchdog lives in the C# desktop app layer and supervises the
 /// `OfficeClawServiceHost` child process.
 ///
-/// Tasks:
-///   A. Probe the resolved api_url /health on a ProbeInterval timer.
-///   B. Record an observable state machine (Healthy / Degraded / Restarting / Failed / Disabled).
-///   C. Trigger a bounded restart when the service host exits unexpectedly or
-///      consecutive health probes fail.
-///   D. Produce observable `watchdog_state` and event logs.
+/// Responsibilities:
+///   - Probe the resolved api_url /health on a ProbeInterval timer.
+///   - Record an observable state machine (Healthy / Degraded / Restarting / Failed / Disabled).
+///   - Trigger a bounded restart when the service host exits unexpectedly or
+///     consecutive health probes fail.
+///   - Produce observable `watchdog_state` and event logs.
 /// </summary>
 internal sealed class BackendWatchdog : IDisposable
 {
